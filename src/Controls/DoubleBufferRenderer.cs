@@ -203,7 +203,7 @@ public class DoubleBufferRenderer : IDisposable
     /// <param name="format">帧数据格式（默认BGRA32）</param>
     public async Task PushingFrameAsync(byte[] frameData, PixelFormat? format = null)
     {
-        await Task.Run(() => PushingFrame(frameData, format));
+        await _backBuffer.Dispatcher.InvokeAsync(() => PushingFrame(frameData, format));
     }
 
     /// <summary>

@@ -148,9 +148,11 @@ public partial class RTSPPreview
             if (frame.Width != _renderer.Width || frame.Height != _renderer.Height)
             {
                 _renderer.Resize(frame.Width, frame.Height);
+                UpdateScales();
             }
 
             _renderer.PushingFrame(frame);
+            preview.Source = _renderer.CurrentBuffer;
 
             if (NumberDisplayed)
             {
