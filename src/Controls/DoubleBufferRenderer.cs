@@ -124,6 +124,8 @@ public class DoubleBufferRenderer : IDisposable
     public unsafe void PushingFrame(VideoFrame frame)
     {
         if (frame == null) throw new ArgumentNullException(nameof(frame));
+        if (_backBuffer == null)
+            return;
 
         AVFrame avFrame = frame.Frame;
         _backBuffer.Lock();
@@ -203,6 +205,9 @@ public class DoubleBufferRenderer : IDisposable
     /// <param name="format">帧数据格式（默认BGRA32）</param>
     public async Task PushingFrameAsync(byte[] frameData, PixelFormat? format = null)
     {
+        if (_backBuffer == null)
+            return;
+
         await _backBuffer.Dispatcher.InvokeAsync(() => PushingFrame(frameData, format));
     }
 

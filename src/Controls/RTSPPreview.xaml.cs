@@ -145,6 +145,12 @@ public partial class RTSPPreview
 
         this.Dispatcher.BeginInvoke(() =>
         {
+            // 停止后才执行的帧已随客户端释放，不再绘制
+            if (IsPlaying == false)
+            {
+                return;
+            }
+
             if (frame.Width != _renderer.Width || frame.Height != _renderer.Height)
             {
                 _renderer.Resize(frame.Width, frame.Height);
@@ -229,6 +235,7 @@ public partial class RTSPPreview
 
     private void UserControl_Unloaded(object sender, RoutedEventArgs e)
     {
+        Stop();
         _renderer?.Dispose();
     }
 }
