@@ -31,6 +31,9 @@ public unsafe class WebcamClient : IDisposable
     private Thread? _extractThread;
     private volatile bool _extracting;
 
+    // 停止提取时中断阻塞中的读取（FFmpeg 在等待网络数据时轮询）
+    private readonly AVIOInterruptCB_callback _interrupt;
+
     /// <summary>
     /// 每提取一帧（BGRA）触发一次，在提取线程上调用
     /// </summary>
@@ -41,6 +44,7 @@ public unsafe class WebcamClient : IDisposable
     private WebcamClient(string url)
     {
         Url = url;
+        _interrupt = _ => _extractThread is not null && !_extracting ? 1 : 0;
     }
 
     /// <summary>
@@ -61,7 +65,8 @@ public unsafe class WebcamClient : IDisposable
     {
         _ = _bindings.Value;
 
-        AVFormatContext* formatContext = null;
+        AVFormatContext* formatContext = ffmpeg.avformat_alloc_context();
+        formatContext->interrupt_callback.callback = _interrupt;
         AVDictionary* options = null;
         ffmpeg.av_dict_set(&options, "rtsp_transport", "tcp", 0);
         int result = ffmpeg.avformat_open_input(&formatContext, Url, null, &options);
@@ -156,7 +161,15 @@ public unsafe class WebcamClient : IDisposable
 
                 while (ffmpeg.avcodec_receive_frame(_codecContext, _decodedFrame) >= 0)
                 {
-                    OnExtractFrame?.Invoke(ToBgra(++number));
+                    try
+                    {
+                        OnExtractFrame?.Invoke(ToBgra(++number));
+                    }
+                    catch (Exception)
+                    {
+                        // 单帧转换失败或处理程序抛出异常时跳过该帧，异常不能结束进程
+                    }
+
                     ffmpeg.av_frame_unref(_decodedFrame);
                 }
             }
