@@ -74,7 +74,7 @@ public partial class RTSPPreview
     public int Fps { get; private set; }
 
     private long _currentNumber;
-    private long _currentTimestamap;
+    private long _currentTimestamp;
     private double _currentPts;
 
     public Action<VideoFrame>? OnExtracted { get; set; }
@@ -134,14 +134,14 @@ public partial class RTSPPreview
             return;
         }
 
-        long ts = frame.Timestamp - _currentTimestamap;
+        long ts = frame.Timestamp - _currentTimestamp;
         if (ts > 0)
         {
             Fps = Convert.ToInt32(Math.Ceiling(1000f / ts));
         }
         _currentNumber = frame.Number;
         _currentPts = frame.PresentTimestamp;
-        _currentTimestamap = frame.Timestamp;
+        _currentTimestamp = frame.Timestamp;
 
         this.Dispatcher.BeginInvoke(() =>
         {
