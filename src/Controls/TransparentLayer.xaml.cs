@@ -62,7 +62,6 @@ public class TransparentLayer : FrameworkElement
         {
             if (visual is DrawingVisual drawingVisual)
             {
-                var bounds = drawingVisual.ContentBounds;
                 drawingContext.DrawDrawing(drawingVisual.Drawing);
             }
         }
